@@ -118,7 +118,8 @@ public static class UpdaterClient
 
         try
         {
-            if (manifest == null || string.IsNullOrWhiteSpace(manifest.MsiUrl))
+            // Ohne SHA256 im Manifest ließe sich die MSI nicht prüfen, daher kein Update.
+            if (manifest == null || string.IsNullOrWhiteSpace(manifest.MsiUrl) || string.IsNullOrWhiteSpace(manifest.MsiSha256))
             {
                 Log("Kein gültiges Manifest für StartUpdateAsync.");
                 return false;
@@ -200,7 +201,8 @@ public static class UpdaterClient
             UpdateManifest manifest = await LoadManifestAsync(manifestUrl);
             if (manifest == null ||
                 string.IsNullOrWhiteSpace(manifest.Version) ||
-                string.IsNullOrWhiteSpace(manifest.MsiUrl))
+                string.IsNullOrWhiteSpace(manifest.MsiUrl) ||
+                string.IsNullOrWhiteSpace(manifest.MsiSha256))
             {
                 return false;
             }
@@ -391,7 +393,7 @@ public static class UpdaterClient
         }
         catch (Exception ex)
         {
-            System.Diagnostics.Debug.WriteLine("msiexec Startfehler: " + ex?.ToString());
+            LogException("msiexec Startfehler", ex);
         }
 
         if (exitCode == 0 || exitCode == 3010)
@@ -405,12 +407,14 @@ public static class UpdaterClient
                         UseShellExecute = true
                     });
             }
-            catch { }
+            catch (Exception ex)
+            {
+                LogException("Neustart nach Update fehlgeschlagen", ex);
+            }
         }
         else
         {
-            System.Diagnostics.Debug.WriteLine(
-                "Update fehlgeschlagen. Log: " + msiLogPath);
+            Log($"Update fehlgeschlagen (Exitcode {exitCode}). Log: " + msiLogPath);
         }
     }
 

@@ -104,10 +104,13 @@ namespace PrepareADUsers
         {
             // Settings are written on every close, also when a Closing handler cancelled it.
             base.OnClosing(e);
-            _settings.WindowTop = Top;
-            _settings.WindowLeft = Left;
-            _settings.WindowWidth = Width;
-            _settings.WindowHeight = Height;
+            // While minimized, Top and Left hold off-screen values; RestoreBounds keeps the normal
+            // position and size.
+            bool minimized = WindowState == WindowState.Minimized;
+            _settings.WindowTop = minimized ? RestoreBounds.Top : Top;
+            _settings.WindowLeft = minimized ? RestoreBounds.Left : Left;
+            _settings.WindowWidth = minimized ? RestoreBounds.Width : Width;
+            _settings.WindowHeight = minimized ? RestoreBounds.Height : Height;
             // An empty selection keeps the previously stored OU.
             if(OuSelector.SelectedItem != null) _settings.SelectedOu = OuSelector.SelectedItem.ToString();
             _settings.Save();
@@ -551,7 +554,8 @@ namespace PrepareADUsers
         }
 
         // Wenn Nachname in der CSV leer ist, kann man natürlich nicht nach Surname filtern.
-        if(string.IsNullOrWhiteSpace(csvNachname))
+        // Ohne Vorname gäbe es nichts zu vergleichen, und jeder Namensträger würde passen.
+        if(string.IsNullOrWhiteSpace(csvNachname) || string.IsNullOrWhiteSpace(csvVorname))
           return false;
 
         // ----------------------------
@@ -593,8 +597,7 @@ namespace PrepareADUsers
               //    und das erste Token des CSV-Vornamens übereinstimmen bzw. sehr ähnlich sind.
               string adPrimaryFirst = ExtractPrimaryFirstname(rawAdFirst);
               // Example: "lena" vs "lea" gives 1. After the prefix rule, "max" vs "maximilian"
-              // (distance 7) also counts as 1. An empty CSV first name is a prefix of every name,
-              // so every candidate with that surname counts as 1.
+              // (distance 7) also counts as 1. A blank CSV first name never gets here.
               int d = LevenshteinDistance(csvPrimaryFirst, adPrimaryFirst);
 
               // 3) Falls eines der Tokens ein Präfix des anderen ist, markieren wir d = 1
@@ -1108,8 +1111,9 @@ namespace PrepareADUsers
                    System.DirectoryServices.AccountManagement.ContextType.Domain, null, startOu))
         using (var filter = new System.DirectoryServices.AccountManagement.UserPrincipal(ctx))
         using (var searcher = new System.DirectoryServices.AccountManagement.PrincipalSearcher(filter))
+        using (var results = searcher.FindAll())
         {
-            foreach (System.DirectoryServices.AccountManagement.UserPrincipal up in searcher.FindAll().OfType<System.DirectoryServices.AccountManagement.UserPrincipal>())
+            foreach (System.DirectoryServices.AccountManagement.UserPrincipal up in results.OfType<System.DirectoryServices.AccountManagement.UserPrincipal>())
             {
                 string upn = up.UserPrincipalName;
                 string sam = up.SamAccountName;
@@ -1129,6 +1133,7 @@ namespace PrepareADUsers
                 {
                     // Accounts that already carry a title are excluded, so the dialog never offers
                     // an account that is already tagged.
+                    up.Dispose();
                     continue;
                 }
             }
@@ -1143,12 +1148,16 @@ namespace PrepareADUsers
           // Falls kein UPN/SamAccountName da → überspringen
           if (string.IsNullOrWhiteSpace(loginName))
             {
+                up.Dispose();
                 continue;
             }
 
             // Bereits zugewiesenen überspringen
             if (assigned.Contains(loginName))
+            {
+              up.Dispose();
               continue;
+            }
 
                 list.Add(new AdUserDto
                 {
@@ -1186,7 +1195,16 @@ namespace PrepareADUsers
         string startOu = OuSelector.SelectedItem?.ToString();   // LDAP‑DN
 
         // AD‑Abfrage im Hintergrund-Thread
-        var candidates = await Task.Run(() => LoadAdCandidates(startOu, assigned));
+        List<AdUserDto> candidates;
+        try
+        {
+            candidates = await Task.Run(() => LoadAdCandidates(startOu, assigned));
+        }
+        catch(Exception ex)
+        {
+            MessageBox.Show("Fehler beim Lesen der AD-Benutzer: " + ex.Message);
+            return;
+        }
 
 
         // Auswahldialog öffnen

@@ -89,26 +89,30 @@ namespace PrepareADUsers.Tests
         }
 
         [Fact]
-        public async Task StartUpdate_HashMismatchOrNoMsiUrl_ReturnsFalse()
+        public async Task StartUpdate_HashMismatchNoHashOrNoMsiUrl_ReturnsFalse()
         {
             _files["/update.msi"] = MsiContent;
             var mismatch = new global::UpdateManifest { Version = "99.1.0", MsiUrl = _baseUrl + "update.msi", MsiSha256 = new string('0', 64) };
+            var noHash = new global::UpdateManifest { Version = "99.1.0", MsiUrl = _baseUrl + "update.msi" };
             var noMsi = new global::UpdateManifest { Version = "99.1.0" };
 
             Assert.False(await UpdaterClient.StartUpdateAsync("PrepareADUsers.exe", mismatch, new Version(99, 1, 0)));
+            Assert.False(await UpdaterClient.StartUpdateAsync("PrepareADUsers.exe", noHash, new Version(99, 1, 0)));
             Assert.False(await UpdaterClient.StartUpdateAsync("PrepareADUsers.exe", noMsi, new Version(99, 1, 0)));
-            // The MSI was downloaded, so the hash check refused it.
+            // The MSI was downloaded once, so the hash check refused it; without a hash nothing is downloaded.
             Assert.Equal(new[] { "/update.msi" }, _requested);
         }
 
         [Fact]
-        public async Task CheckAndMaybeUpdate_NewerWithHashMismatch_ReturnsFalse()
+        public async Task CheckAndMaybeUpdate_NewerWithHashMismatchOrNoHash_ReturnsFalse()
         {
             _files["/update.msi"] = MsiContent;
             _files["/manifest.json"] = Manifest("99.1.0", _baseUrl + "update.msi", new string('0', 64));
+            _files["/nohash.json"] = Manifest("99.1.0", _baseUrl + "update.msi", null);
 
             Assert.False(await UpdaterClient.CheckAndMaybeUpdateAsync(_baseUrl + "manifest.json", "PrepareADUsers.exe"));
-            Assert.Equal(new[] { "/manifest.json", "/update.msi" }, _requested);
+            Assert.False(await UpdaterClient.CheckAndMaybeUpdateAsync(_baseUrl + "nohash.json", "PrepareADUsers.exe"));
+            Assert.Equal(new[] { "/manifest.json", "/update.msi", "/nohash.json" }, _requested);
         }
 
         [Fact]
