@@ -74,8 +74,7 @@ public static class UpdaterClient
 
         try
         {
-            UpdateManifest manifest = null;
-            manifest = await LoadManifestAsync(manifestUrl);
+            UpdateManifest manifest = await LoadManifestAsync(manifestUrl);
 
             if (manifest == null)
             {
@@ -324,7 +323,7 @@ public static class UpdaterClient
         WaitForExit(parentPid, TimeSpan.FromSeconds(30));
         Log("Hauptprozess beendet – beginne Installation.");
 
-        // MSI-Log unter Temp ablegen, damit xF Windows-Pfad-Fehler entfällt
+        // MSI-Log unter Temp ablegen, damit Windows-Pfad-Fehler entfallen
         string msiLogPath = Path.Combine(
             Path.GetTempPath(),
             "PrepareADUsers_Update_" +
