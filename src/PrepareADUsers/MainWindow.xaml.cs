@@ -142,13 +142,7 @@ namespace PrepareADUsers
         {
             // A row counts as unassigned unless ExistsInAD holds boolean true, so DBNull counts as
             // unassigned too. The ExistsInAD column must exist.
-            return table.Rows.OfType<DataRow>().Count(r =>
-            {
-                bool flag = false;
-                object val = r["ExistsInAD"];
-                if(val is bool) flag = (bool)val;
-                return !flag;
-            });
+            return table.Rows.OfType<DataRow>().Count(r => !(r["ExistsInAD"] is bool b && b));
         }
         private void LoadOuList()
         {
