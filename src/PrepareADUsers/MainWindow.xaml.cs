@@ -226,7 +226,7 @@ namespace PrepareADUsers
           // 3) Bindestriche durch Leerzeichen ersetzen (damit aus "Anna-Maria" wird "Anna Maria")
           s = s.Replace("-", " ");
 
-          // 4) Leerzeichenmehrfachuerung auf ein einzelnes Leerzeichen reduzieren
+          // 4) Mehrfache Leerzeichen auf ein einzelnes Leerzeichen reduzieren
           s = System.Text.RegularExpressions.Regex.Replace(s, @"\s+", " ");
 
           // 5) Akzente entfernen (z. B. ä → a, é → e)
@@ -440,9 +440,8 @@ namespace PrepareADUsers
                 }
             }
         }
-      //── FuzzyMatch-Prüfung ─────────────────────────────────────────────────
       // ---------------------------------------------------------------------
-      // SECTION: Fuzzy-Match für Vorname + Nachname
+      // Fuzzy-Match für Vorname + Nachname
       // ---------------------------------------------------------------------
 
       /// <summary>
@@ -792,7 +791,7 @@ namespace PrepareADUsers
         if(lines.Length == 0)
           return new DataTable();
 
-        // 2.1 Header-Zeile splitten & bereinigen
+        // Header-Zeile splitten & bereinigen
         string[] origHeaders = lines[0]
             .Split(',')
             .Select(h => h.Trim().Trim('"'))
@@ -821,7 +820,7 @@ namespace PrepareADUsers
           return new DataTable();
         }
 
-        // 2.2 DataTable erzeugen (ohne excluded Columns)
+        // DataTable erzeugen (ohne excluded Columns)
         DataTable table = new DataTable();
         // Excluded columns leave gaps. For example, with "#" at position 0 excluded, origIndex 1
         // maps to column 0.
@@ -841,14 +840,14 @@ namespace PrepareADUsers
           includeIndices[i] = table.Columns.Count - 1;
         }
 
-        // 2.3 Spalten für AD-Ergebnis anhängen
+        // Spalten für AD-Ergebnis anhängen
         table.Columns.Add("ExistsInAD", typeof(bool));
         table.Columns.Add("IsFuzzy", typeof(bool));
         table.Columns.Add("ADBenutzername", typeof(string));
         table.Columns.Add("ADVorname", typeof(string));
         table.Columns.Add("ADNachname", typeof(string));
 
-        // 2.4 Zeilen einlesen (aus CSV-Datei)
+        // Zeilen einlesen (aus CSV-Datei)
         var dataLines = lines.Skip(1);
         foreach(var line in dataLines)
         {
@@ -883,7 +882,7 @@ namespace PrepareADUsers
           table.Rows.Add(row);
         }
 
-        // 2.5 AD-Prüfung je Zeile (exakt + fuzzy)
+        // AD-Prüfung je Zeile (exakt + fuzzy)
         progress?.Report("AD-Prüfung starten…");
         // The lookup ignores case, so a "vorname" header is found too.
         int vornameColIndex = table.Columns.IndexOf("Vorname");
@@ -980,7 +979,7 @@ namespace PrepareADUsers
           DataTable table = await Task.Run(() =>
               BuildTableAndCheckAd(ofd.FileName, excludedColumns, progress, token, selectedOu), token);
 
-          // Schritt 1: Alle Zeilen entfernen, bei denen in AD bereits ein bPK-BF existiert
+          // Alle Zeilen entfernen, bei denen in AD bereits ein bPK-BF existiert
           RemoveRowsWithExistingEmployeeId(table, selectedOu);
           RemoveRowsWithTeacherRole(table);
 
@@ -1043,9 +1042,8 @@ namespace PrepareADUsers
         _cts?.Cancel();
       }
 
-      //── AD-Zuordnung per Doppelklick ──────────────────────
     // ---------------------------------------------------------------------
-    // SECTION: Doppelklick – Manuelle AD‑Zuordnung
+    // Doppelklick – Manuelle AD‑Zuordnung
     // ---------------------------------------------------------------------
 
     /// <summary>
@@ -1214,7 +1212,7 @@ namespace PrepareADUsers
             rowView.Row["ExistsInAD"] = true;
             rowView.Row["IsFuzzy"] = false;
 
-            int unassigned = CountUnassigned(table);              // Helper
+            int unassigned = CountUnassigned(table);
             StatusText.Text = $"{unassigned} nicht zugeordnet";
         }
 
@@ -1250,7 +1248,7 @@ namespace PrepareADUsers
     }
 
     // ---------------------------------------------------------------------
-    // SECTION: Write Back to AD
+    // Write Back to AD
     // ---------------------------------------------------------------------
     /// <summary>
     /// Write <c>bPK-BF</c> as the <c>title</c> attribute.
