@@ -1262,12 +1262,12 @@ namespace PrepareADUsers
     {
       if(up == null)
         throw new Exception("AD-Benutzer nicht gefunden: " + userPrincipalName);
-      DirectoryEntry entryADServer = (DirectoryEntry)up.GetUnderlyingObject();
+      DirectoryEntry userEntry = (DirectoryEntry)up.GetUnderlyingObject();
       // A blank value leaves title unchanged, yet CommitChanges still runs.
       if(!string.IsNullOrWhiteSpace(employeeIdValue))
-        entryADServer.Properties["title"].Value = employeeIdValue;
+        userEntry.Properties["title"].Value = employeeIdValue;
       // An existing title value is overwritten.
-      entryADServer.CommitChanges();
+      userEntry.CommitChanges();
     }
 }
 
